@@ -77,5 +77,18 @@ namespace Tests
 			var msi = xml.Root.Element(Wix + "Bundle").Element(Wix + "Chain").Element(Wix + "MsiPackage");
 			Assert.Equal(@"C:\build\Demo.msi", (string)msi.Attribute("SourceFile"));
 		}
+
+		[Fact]
+		public void CustomActionConditionsAreJoined()
+		{
+			var package = NewPackage();
+			package.AddCustomAction(id: "Both", command: "a.exe", needUserInterface: true, installOnly: true);
+			package.AddCustomAction(id: "UiOnly", command: "b.exe", needUserInterface: true);
+			package.AddCustomAction(id: "InstallOnly", command: "c.exe", installOnly: true);
+
+			var conditions = ToXml(package).Descendants(Wix + "Custom").Select(c => c.Value);
+
+			Assert.Equal(new[] { "UILevel > 2 AND NOT Installed", "UILevel > 2", "NOT Installed" }, conditions);
+		}
 	}
 }

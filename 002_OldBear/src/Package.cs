@@ -322,9 +322,8 @@ namespace OldBear
 					if (item.Before != null) xmlWriter.WriteAttributeString("Before", item.Before);
 					if (item.After != null) xmlWriter.WriteAttributeString("After", item.After);
 
-					// When both flags are set, the two conditions are written back to back with no
-					// operator between them, forming one condition text.
 					if (item.NeedUserInterface) xmlWriter.WriteString("UILevel > 2");
+					if (item.NeedUserInterface && item.InstallOnly) xmlWriter.WriteString(" AND ");
 					if (item.InstallOnly) xmlWriter.WriteString("NOT Installed");
 
 					xmlWriter.WriteEndElement();

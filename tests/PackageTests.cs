@@ -33,11 +33,18 @@ namespace Tests
 			package.AddRegistry("HKLM", @"Software\Demo", "Path", "string", "[ProductDir]");
 			package.AddStartMenuShortcut("Demo", "Starts the demo", "[ProductDir]demo.exe");
 			package.AddCustomAction(id: "RunDemo", command: "[ProductDir]demo.exe", after: "InstallFinalize");
+			package.AddFile("notes.txt", "x64");
+			package.AddFile("readme.txt", "Demo Data");
 
 			var xml = ToXml(package);
 
 			var product = xml.Root.Element(Wix + "Product");
 			var productDir = product.Descendants(Wix + "Directory").Single(d => (string)d.Attribute("Id") == "ProductDir");
+			Assert.Equal("ProgramFiles64Folder", (string)productDir.Parent.Parent.Attribute("Id"));
+			// Folders of one name at two depths, and a name with a space, get distinct valid ids.
+			var ids = product.Descendants(Wix + "Directory").Select(d => (string)d.Attribute("Id")).ToList();
+			Assert.Equal(ids.Count, ids.Distinct().Count());
+			Assert.All(ids, id => Assert.Matches("^[A-Za-z_][A-Za-z0-9_.]*$", id));
 			var x64 = productDir.Element(Wix + "Directory").Element(Wix + "Directory");
 			Assert.Equal(new[] { "bin", "x64" }, new[] { x64.Parent, x64 }.Select(d => (string)d.Attribute("Name")));
 			var file = x64.Element(Wix + "Component").Element(Wix + "File");

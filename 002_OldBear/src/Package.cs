@@ -188,7 +188,7 @@ namespace OldBear
 		private readonly List<MsiPackageEntry> _msiPackages;
 
 		/// <summary>
-		/// One shared generator for custom action ids and file ids; ids are random rather than
+		/// One shared generator for custom action, file and directory ids; ids are random rather than
 		/// derived from content, so two builds of the same package give different ids.
 		/// </summary>
 		private static readonly Random Random = new Random();
@@ -434,11 +434,11 @@ namespace OldBear
 
 		void WriteContent(XmlWriter xmlWriter, List<string> componentIds)
 		{
-			// Nesting is TARGETDIR > ProgramFilesFolder > CompanyDir > ProductDir. Registry values
-			// sit under ProductDir, and shortcut folders sit beside ProgramFilesFolder under
-			// TARGETDIR; the three closes below end ProductDir, CompanyDir and ProgramFilesFolder.
+			// Nesting is TARGETDIR > ProgramFiles64Folder > CompanyDir > ProductDir. Registry values
+			// sit under ProductDir, and shortcut folders sit beside ProgramFiles64Folder under
+			// TARGETDIR; the three closes below end ProductDir, CompanyDir and ProgramFiles64Folder.
 			WriteStartDirectoryNode(xmlWriter, "TARGETDIR", "SourceDir");
-			WriteStartDirectoryNode(xmlWriter, "ProgramFilesFolder");
+			WriteStartDirectoryNode(xmlWriter, "ProgramFiles64Folder");
 			WriteStartDirectoryNode(xmlWriter, "CompanyDir", "Example Vendor");
 			WriteStartDirectoryNode(xmlWriter, "ProductDir", Id);
 			WriteDirectoryNode(xmlWriter, _rootDir, componentIds);
@@ -461,8 +461,8 @@ namespace OldBear
 		}
 
 		/// <summary>
-		/// Each directory's files are written before its subdirectories. Subdirectory ids equal
-		/// their names, so two folders with the same name at different depths would share an id.
+		/// Each directory's files are written before its subdirectories. Subdirectory ids are random
+		/// like file ids, so folders with the same name at different depths get ids of their own.
 		/// </summary>
 		static void WriteDirectoryNode(XmlWriter xmlWriter, DirectoryEntry dir, List<string> componentIds)
 		{
@@ -473,7 +473,7 @@ namespace OldBear
 
 			foreach (var sub in dir.Subs.Values)
 			{
-				WriteStartDirectoryNode(xmlWriter, sub.Name, sub.Name);
+				WriteStartDirectoryNode(xmlWriter, "Dir_" + Random.Next(0, int.MaxValue), sub.Name);
 				WriteDirectoryNode(xmlWriter, sub, componentIds);
 				xmlWriter.WriteEndElement();
 			}

@@ -79,7 +79,7 @@ namespace OldBear
 		/// </summary>
 		public static void Checksum(string filePath, out string checksum, out long fileSize)
 		{
-			using (var sourceFile = new FileStream(filePath, FileMode.Open))
+			using (var sourceFile = new FileStream(filePath, FileMode.Open, FileAccess.Read))
 			{
 				checksum = CryptoUtils.Sha1Checksum(sourceFile);
 				fileSize = sourceFile.Length;

@@ -23,22 +23,26 @@ namespace UnInstaller
                 // Only the LocalSystem (S-1-5-18) hive of per-machine Installer products is
                 // searched, so products installed per user are never found and yield an empty
                 // string.
-                RegistryKey subkeys = Registry.LocalMachine.OpenSubKey(@"SOFTWARE", RegistryKeyPermissionCheck.ReadSubTree)?.OpenSubKey("Microsoft")?.OpenSubKey("Windows")?.OpenSubKey("CurrentVersion")?.OpenSubKey("Installer")?.OpenSubKey("UserData")?.OpenSubKey("S-1-5-18")?.OpenSubKey("Products");
-                string[] array = subkeys.GetSubKeyNames();
-                foreach (string keyName in array)
+                using (RegistryKey subkeys = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products", RegistryKeyPermissionCheck.ReadSubTree))
                 {
-                    RegistryKey regKey = subkeys.OpenSubKey(keyName + @"\InstallProperties");
-                    if (regKey != null && string.Equals(Convert.ToString(regKey.GetValue("DisplayName")), msiName, StringComparison.CurrentCultureIgnoreCase))
+                    string[] array = subkeys.GetSubKeyNames();
+                    foreach (string keyName in array)
                     {
-                        uninstallString = Convert.ToString(regKey.GetValue("UninstallString"));
-                        // "/I" becomes "/X " so the stored install command turns into a remove
-                        // command; the extra space keeps the product code apart from the switch.
-                        uninstallString = uninstallString.Replace("/I", "/X ");
-                        // The executable name is stripped because Uninstall supplies msiexec.exe
-                        // as FileName and passes only the remaining switches.
-                        uninstallString = uninstallString.Replace("MsiExec.exe", "").Trim();
-                        uninstallString = uninstallString + " /quiet /qn";
-                        break;
+                        using (RegistryKey regKey = subkeys.OpenSubKey(keyName + @"\InstallProperties"))
+                        {
+                            if (regKey != null && string.Equals(Convert.ToString(regKey.GetValue("DisplayName")), msiName, StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                uninstallString = Convert.ToString(regKey.GetValue("UninstallString"));
+                                // "/I" becomes "/X " so the stored install command turns into a remove
+                                // command; the extra space keeps the product code apart from the switch.
+                                uninstallString = uninstallString.Replace("/I", "/X ");
+                                // The executable name is stripped because Uninstall supplies msiexec.exe
+                                // as FileName and passes only the remaining switches.
+                                uninstallString = uninstallString.Replace("MsiExec.exe", "").Trim();
+                                uninstallString = uninstallString + " /quiet /qn";
+                                break;
+                            }
+                        }
                     }
                 }
 

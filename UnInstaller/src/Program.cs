@@ -23,12 +23,11 @@ namespace UnInstaller
                 // Only the LocalSystem (S-1-5-18) hive of per-machine Installer products is
                 // searched, so products installed per user are never found and yield an empty
                 // string.
-                using (RegistryKey subkeys = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products", RegistryKeyPermissionCheck.ReadSubTree))
+                using (RegistryKey productsKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\S-1-5-18\Products", RegistryKeyPermissionCheck.ReadSubTree))
                 {
-                    string[] array = subkeys.GetSubKeyNames();
-                    foreach (string keyName in array)
+                    foreach (string keyName in productsKey.GetSubKeyNames())
                     {
-                        using (RegistryKey regKey = subkeys.OpenSubKey(keyName + @"\InstallProperties"))
+                        using (RegistryKey regKey = productsKey.OpenSubKey(keyName + @"\InstallProperties"))
                         {
                             if (regKey != null && string.Equals(Convert.ToString(regKey.GetValue("DisplayName")), msiName, StringComparison.CurrentCultureIgnoreCase))
                             {
@@ -57,16 +56,16 @@ namespace UnInstaller
 
         private static void Uninstall(string msiName)
         {
-            var UninstallString = GetUninstallString(msiName);
+            var uninstallString = GetUninstallString(msiName);
             // An empty string means no matching product, so nothing is launched.
-            if (!string.IsNullOrWhiteSpace(UninstallString))
+            if (!string.IsNullOrWhiteSpace(uninstallString))
             {
                 // Runas needs UseShellExecute true; it asks for elevation, and a declined prompt
                 // makes Process.Start throw.
                 ProcessStartInfo start = new ProcessStartInfo
                 {
                     FileName = "msiexec.exe",
-                    Arguments = UninstallString,
+                    Arguments = uninstallString,
                     UseShellExecute = true,
                     Verb = "Runas"
                 };

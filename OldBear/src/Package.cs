@@ -248,8 +248,8 @@ namespace OldBear
 		public void AddCustomAction(string command, string before = null, string after = null,
 			bool wait = true, bool needUserInterface = false, string workDir = null, string execute = "immediate", bool installOnly = false)
 		{
-			var name = "CustomAction_" + Random.Next(0, int.MaxValue);
-			AddCustomAction(name, command, before, after, wait, needUserInterface, workDir, execute, installOnly);
+			var id = "CustomAction_" + Random.Next(0, int.MaxValue);
+			AddCustomAction(id, command, before, after, wait, needUserInterface, workDir, execute, installOnly);
 		}
 
 		public void AddCustomAction(string id, string command, string before = null, string after = null,
@@ -447,8 +447,8 @@ namespace OldBear
 			xmlWriter.WriteEndElement(); // Directory
 			xmlWriter.WriteEndElement(); // Directory
 
-			WriteStartMenuShorts(xmlWriter, componentIds);
-			WriteDesktopShorts(xmlWriter, componentIds);
+			WriteStartMenuShortcuts(xmlWriter, componentIds);
+			WriteDesktopShortcuts(xmlWriter, componentIds);
 
 			xmlWriter.WriteEndElement(); // Directory
 		}
@@ -482,10 +482,9 @@ namespace OldBear
 		static void WriteFileNode(XmlWriter xmlWriter, FileEntry entry, List<string> componentIds)
 		{
 			var id = "File_" + Random.Next(0, int.MaxValue);
-			var componentId = id;
-			componentIds.Add(componentId);
+			componentIds.Add(id);
 			xmlWriter.WriteStartElement("Component");
-			xmlWriter.WriteAttributeString("Id", componentId);
+			xmlWriter.WriteAttributeString("Id", id);
 			xmlWriter.WriteAttributeString("Guid", "*");
 			xmlWriter.WriteStartElement("File");
 			xmlWriter.WriteAttributeString("Id", id);
@@ -566,7 +565,7 @@ namespace OldBear
 			xmlWriter.WriteEndElement(); // Component
 		}
 
-		private void WriteStartMenuShorts(XmlWriter xmlWriter, List<string> componentIds)
+		private void WriteStartMenuShortcuts(XmlWriter xmlWriter, List<string> componentIds)
 		{
 			if (_startMenuShortcuts.Count == 0) return;
 
@@ -577,7 +576,7 @@ namespace OldBear
 			xmlWriter.WriteEndElement(); //ProgramMenuFolder
 		}
 
-		private void WriteDesktopShorts(XmlWriter xmlWriter, List<string> componentIds)
+		private void WriteDesktopShortcuts(XmlWriter xmlWriter, List<string> componentIds)
 		{
 			if (_desktopShortcuts.Count == 0) return;
 
@@ -656,11 +655,11 @@ namespace OldBear
 			xmlWriter.WriteAttributeString("Id", Id);
 			xmlWriter.WriteAttributeString("Title", Title);
 			xmlWriter.WriteAttributeString("Level", "1");
-			foreach (var x in componentIds)
+			foreach (var componentId in componentIds)
 			{
 				xmlWriter.WriteStartElement("ComponentRef");
-				xmlWriter.WriteAttributeString("Id", x);
-				xmlWriter.WriteEndElement(); //nodes => ComponentRef
+				xmlWriter.WriteAttributeString("Id", componentId);
+				xmlWriter.WriteEndElement(); // ComponentRef
 			}
 			xmlWriter.WriteEndElement(); // Feature
 		}

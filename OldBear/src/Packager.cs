@@ -21,15 +21,15 @@ namespace OldBear
             // Output goes to the current working directory, named after Package.Id; an existing
             // .wxs with the same name is overwritten.
             var wxsFilePath = package.Id + ".wxs";
-            var outputfilePath = package.Id + ".msi";
+            var outputFilePath = package.Id + ".msi";
 
             using (var fileStream = File.CreateText(wxsFilePath))
             {
                 package.ToXml(fileStream);
             }
 
-            Save(wxsFilePath, outputfilePath);
-            return outputfilePath;
+            Save(wxsFilePath, outputFilePath);
+            return outputFilePath;
         }
 
         /// <summary>
@@ -39,15 +39,15 @@ namespace OldBear
         public string SaveToExe(Package package)
         {
             var wxsFilePath = package.Id + ".wxs";
-            var outputfilePath = package.Id + ".exe";
+            var outputFilePath = package.Id + ".exe";
 
             using (var fileStream = File.CreateText(wxsFilePath))
             {
                 package.ToXml(fileStream);
             }
 
-            Save(wxsFilePath, outputfilePath);
-            return outputfilePath;
+            Save(wxsFilePath, outputFilePath);
+            return outputFilePath;
         }
 
         public void Save(string wixFilePath, string outputFilePath)
@@ -59,14 +59,14 @@ namespace OldBear
 
             if (CommonUtils.RunProcess(Path.Combine(_wixPath, "candle.exe"), options) != 0)
             {
-                throw new Exception($"Failed to compile WiX template, command invoked was: '{"candle.exe"} {options}'");
+                throw new Exception($"Failed to compile WiX template, command invoked was: 'candle.exe {options}'");
             }
 
             options =
                 $"-ext WixBalExtension -ext WixNetFxExtension -ext WixUIExtension -ext WiXUtilExtension -cultures:zh-CN -sval -out \"{QuotedPath(outputFilePath)}\" \"{QuotedPath(wixFilePath.Replace(".wxs", ".wixobj"))}\"";
             if (CommonUtils.RunProcess(Path.Combine(_wixPath, "light.exe"), options) != 0)
             {
-                throw new Exception($"Failed to link WiX template, command invoked was: '{"light.exe"} {options}'");
+                throw new Exception($"Failed to link WiX template, command invoked was: 'light.exe {options}'");
             }
         }
 

@@ -55,7 +55,7 @@ namespace OldBear
             // candle compiles .wxs to .wixobj next to it and light links that into the final
             // output. A non-zero exit code from either step throws with the command line that ran.
             var options =
-                $"-nologo -ext WixBalExtension -ext WixNetFxExtension -ext WiXUtilExtension -out \"{QuotedPath(wixFilePath.Replace(".wxs", ".wixobj"))}\" \"{QuotedPath(wixFilePath)}\"";
+                $"-nologo -ext WixBalExtension -ext WixNetFxExtension -ext WixUtilExtension -out \"{QuotedPath(wixFilePath.Replace(".wxs", ".wixobj"))}\" \"{QuotedPath(wixFilePath)}\"";
 
             if (CommonUtils.RunProcess(Path.Combine(_wixPath, "candle.exe"), options) != 0)
             {
@@ -63,7 +63,7 @@ namespace OldBear
             }
 
             options =
-                $"-ext WixBalExtension -ext WixNetFxExtension -ext WixUIExtension -ext WiXUtilExtension -cultures:zh-CN -sval -out \"{QuotedPath(outputFilePath)}\" \"{QuotedPath(wixFilePath.Replace(".wxs", ".wixobj"))}\"";
+                $"-ext WixBalExtension -ext WixNetFxExtension -ext WixUIExtension -ext WixUtilExtension -cultures:zh-CN -sval -out \"{QuotedPath(outputFilePath)}\" \"{QuotedPath(wixFilePath.Replace(".wxs", ".wixobj"))}\"";
             if (CommonUtils.RunProcess(Path.Combine(_wixPath, "light.exe"), options) != 0)
             {
                 throw new Exception($"Failed to link WiX template, command invoked was: 'light.exe {options}'");
